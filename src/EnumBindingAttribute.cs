@@ -43,8 +43,11 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
             // With a member name, the declared property type decides the check, which allows null
             // values and collections of enums.
             var memberInfos = context.ObjectType.GetMember( context.MemberName );
+            // MVC validates an action parameter with the bound value itself (a bare object when it
+            // is null) as the instance, so no member has its name: such a value is checked by its
+            // own type, and null, which only a nullable parameter binds, passes.
             if (memberInfos.Length < 1)
-                throw new ArgumentException( $"Problem with binding to {context.MemberName}." );
+                return null == value ? ValidationResult.Success : IsValid( value, new ValidationContext( value ) );
 
             var propertyInfo = memberInfos[ 0 ] as PropertyInfo;
             if (null == propertyInfo)
