@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
@@ -95,18 +96,18 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
             return false;
         }
         /// <summary>
-        /// Only members whose value equals the parsed int match, so undefined numbers like 99 fail
-        /// instead of producing an out-of-range enum. The (int) cast requires an int-backed enum.
+        /// Only members whose value equals the parsed integer match, so undefined numbers like 99
+        /// fail instead of producing an out-of-range enum. Decimal holds every enum's underlying type.
         /// </summary>
         internal bool TryParseViaValue( object value, out object? parsed )
         {
             parsed = null;
-            if (!int.TryParse( value.ToString(), out int typedValue ))
+            if (!decimal.TryParse( value.ToString(), NumberStyles.Integer, null, out decimal typedValue ))
                 return false;
 
             var values = Enum.GetValues( _type );
             foreach (var v in values)
-                if (typedValue == (int)v) {
+                if (typedValue == Convert.ToDecimal( v )) {
                     parsed = v;
                     return true;
                 }

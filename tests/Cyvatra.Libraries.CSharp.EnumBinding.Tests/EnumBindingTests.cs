@@ -23,6 +23,8 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding.Tests
     [EnumBinding( EnumBinding.Name )]
     public enum Size { Small = 1, Large = 2 }
 
+    public enum Level : long { Low = 1, High = 5000000000 }
+
     public enum Paint { Blue = 1, [Description( "Leaf Green" )] Leaf = 5, [EnumMember( Value = "SKY" )] Azure = 6, Red = 7 }
 
     public class Filter
@@ -68,6 +70,9 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding.Tests
         [HttpGet( "strict" )]
         public string Strict( [EnumBinding( EnumBinding.Value )] Color color, [EnumBinding] Color? other )
             => $"{color}|{other}";
+
+        [HttpGet( "level" )]
+        public string GetLevel( Level level ) => $"{level}";
 
         [HttpGet( "size" )]
         public string GetSize( Size size ) => $"{size}";
@@ -134,6 +139,9 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding.Tests
             Assert.Equal( "Red|", await Get( "query?color=red&other=null" ) );
             Assert.Contains( Refused( "null" ), await Get( "query?color=null", HttpStatusCode.BadRequest ) );
             Assert.Contains( Refused( "99" ), await Get( "query?color=99", HttpStatusCode.BadRequest ) );
+            // A number binds whatever type backs the enum.
+            Assert.Equal( "Low", await Get( "level?level=1" ) );
+            Assert.Equal( "High", await Get( "level?level=5000000000" ) );
         }
 
         [Fact]
