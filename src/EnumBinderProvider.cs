@@ -23,10 +23,10 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
 
             var type = context.Metadata.ModelType;
             if (EnumBinderHelper.IsEnum( type ))
-                return PrepareEnumbBinder( context, type, false );
+                return PrepareEnumBinder( context, type, false );
 
             if (EnumBinderHelper.IsNullableEnum( type, out var underlyingType ))
-                return PrepareEnumbBinder( context, underlyingType!, true );
+                return PrepareEnumBinder( context, underlyingType!, true );
 
             return null;
         }
@@ -36,7 +36,7 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
         /// then provider defaults. Attributes are checked only when metadata is
         /// DefaultModelMetadata.
         /// </summary>
-        private IModelBinder? PrepareEnumbBinder( ModelBinderProviderContext context, Type type, bool nullable )
+        private IModelBinder? PrepareEnumBinder( ModelBinderProviderContext context, Type type, bool nullable )
         {
             IModelBinder? enumBinder = new EnumBinder( type, nullable, _defaultFlags );
             if (context.Metadata is DefaultModelMetadata metadata) {
