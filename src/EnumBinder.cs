@@ -152,13 +152,13 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
             parsed = null;
             var typedValue = value.ToString();
             var fieldInfos = _type.GetFields();
-            foreach (var i in fieldInfos) {
-                var attribute = i.GetAttribute<T>();
+            foreach (var fieldInfo in fieldInfos) {
+                var attribute = fieldInfo.GetAttribute<T>();
                 if (null == attribute)
                     continue;
                 var name = nameGetter( attribute );
                 if (null != name && name.Equals( typedValue, StringComparison.InvariantCultureIgnoreCase )) {
-                    parsed = i.GetValue( null );
+                    parsed = fieldInfo.GetValue( null );
                     return true;
                 }
             }
