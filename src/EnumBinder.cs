@@ -197,9 +197,7 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
         internal static bool IsEnumerableNullableEnum( Type type, out Type? underlyingEnumType )
         {
             underlyingEnumType = null;
-            bool result;
-            Type? underlyingType;
-            result = IsEnumerable( type, out underlyingType );
+            var result = IsEnumerable( type, out var underlyingType );
             if (!result)
                 return false;
 

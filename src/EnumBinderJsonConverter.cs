@@ -23,7 +23,7 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
         {
             if (EnumBinderHelper.IsEnum( objectType ))
                 return true;
-            if (EnumBinderHelper.IsNullableEnum( objectType, out var underlyingType ))
+            if (EnumBinderHelper.IsNullableEnum( objectType, out _ ))
                 return true;
             return false;
         }
@@ -36,7 +36,7 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
             // A JSON null is accepted only when the target is nullable; a non-nullable enum throws
             // instead of defaulting to zero.
             if (JsonToken.Null == reader.TokenType) {
-                if (EnumBinderHelper.IsNullableEnum( objectType, out var underlyingType ))
+                if (EnumBinderHelper.IsNullableEnum( objectType, out _ ))
                     return null;
                 throw new JsonException( "Enum value can't be null." );
             }
@@ -78,8 +78,7 @@ namespace Cyvatra.Libraries.CSharp.EnumBinding
 
 
 
-            var binder = new EnumBinder( type, nullable, binderFlags );
-            return binder;
+            return new EnumBinder( type, nullable, binderFlags );
         }
 
         public override void WriteJson( JsonWriter writer, object? value, JsonSerializer serializer ) =>
